@@ -479,8 +479,9 @@ namespace RSWhoActiveX
             // Next open up InprocServer32
             Microsoft.Win32.RegistryKey ip32 = k.OpenSubKey("InprocServer32", true);
 
-            // And delete the CodeBase key, again not throwing if missing 
-            k.DeleteSubKey("CodeBase", false);
+            // And delete the CodeBase value, again not throwing if missing
+            ip32.DeleteValue("CodeBase", false);
+            ip32.Close();
 
             // Finally close the main key
             k.Close();
