@@ -54,7 +54,7 @@ namespace CommServer
         public Dictionary<string, string> GetProperties(string path)
         {
             Dictionary<string, string> properties;
-            return nodes.TryGetValue(path, out properties) ? new Dictionary<string, string>(properties) : null;
+            return nodes.TryGetValue(path, out properties) ? properties : null;
         }
 
         /// <summary>

@@ -48,8 +48,7 @@ namespace RSWhoControl
             set
             {
                 canMultipleSelected = value;
-                foreach (RSWhoNode node in LoadedNodes(root))
-                    node.Changed("ShowCheckBox");
+                ChangedOnLoadedNodes("ShowCheckBox");
             }
         }
 
@@ -59,8 +58,7 @@ namespace RSWhoControl
             set
             {
                 isShowCipSecurityState = value;
-                foreach (RSWhoNode node in LoadedNodes(root))
-                    node.Changed("Text");
+                ChangedOnLoadedNodes("Text");
             }
         }
 
@@ -172,6 +170,12 @@ namespace RSWhoControl
                 paths.Add(node.Path);
             if (CheckedNodesChanged != null)
                 CheckedNodesChanged(this, new StringListEventArgs(paths));
+        }
+
+        private void ChangedOnLoadedNodes(string property)
+        {
+            foreach (RSWhoNode node in LoadedNodes(root))
+                node.Changed(property);
         }
 
         private List<RSWhoNode> CheckedNodes()
