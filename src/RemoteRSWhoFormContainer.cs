@@ -117,6 +117,8 @@ namespace RSWhoActiveX
         /// </summary>
         private void RemoteRSWhoFormContainer_Paint(object sender, PaintEventArgs e)
         {
+            if (elementHost1 == null)
+                return;
             elementHost1.Refresh();
             if (rsWhoControl != null)
                 rsWhoControl.BringIntoView();
@@ -130,7 +132,8 @@ namespace RSWhoActiveX
         }
 
         /// <summary>
-        /// Tearing down when the window handle goes away leaves elementHost1 null from then on.
+        /// Tearing down when the window handle goes away leaves elementHost1 and the workspace null
+        /// until InitializeRSWhoControl builds them again.
         /// </summary>
         private void RemoteRSWhoFormContainer_HandleDestroyed(object sender, EventArgs e)
         {
@@ -148,6 +151,7 @@ namespace RSWhoActiveX
                 rsWhoControl.SelectedNodeChanged -= HandleNodeChange;
                 rsWhoControl.CheckedNodesChanged -= HandleCheckedNodesChanged;
                 rsWhoControl.UinitRSWhoWorkSpace();
+                rsWhoControl = null;
             }
 
             SelectedNodeChangedListeners.Clear();
@@ -194,22 +198,24 @@ namespace RSWhoActiveX
         private void HandleNodeChange(object o, StringEventArgs pathArg)
         {
             String path = pathArg.Message;
-            // The loop goes by index over the live list. A listener added during a callback is
-            // also notified in the same pass.
-            for (int i = 0; i < SelectedNodeChangedListeners.Count; i++)
+            // The loop goes over a copy of the list, so a listener added or removed during a
+            // callback counts from the next change on, and no other listener is skipped.
+            IRSWhoEventListener[] listeners = SelectedNodeChangedListeners.ToArray();
+            for (int i = 0; i < listeners.Length; i++)
             {
-                if (SelectedNodeChangedListeners[i] != null)
-                    SelectedNodeChangedListeners[i].OnSelectedNodeChanges(path);
+                if (listeners[i] != null)
+                    listeners[i].OnSelectedNodeChanges(path);
             }
         }
 
         private void HandleCheckedNodesChanged(object sender, StringListEventArgs pathListArgs)
         {
             List<string> pathList = pathListArgs.MessageList;
-            for (int i = 0; i < CheckedNodesChangedListeners.Count; i++)
+            IRSWhoCheckedNodesChangedListener[] listeners = CheckedNodesChangedListeners.ToArray();
+            for (int i = 0; i < listeners.Length; i++)
             {
-                if (CheckedNodesChangedListeners[i] != null)
-                    CheckedNodesChangedListeners[i].OnCheckedNodesChanged(pathList.ToArray());
+                if (listeners[i] != null)
+                    listeners[i].OnCheckedNodesChanged(pathList.ToArray());
             }
         }
 
@@ -217,7 +223,9 @@ namespace RSWhoActiveX
         public void LaunchContext(String path)
         {
             // The height is changed by one and then restored. The size ends up the same, but the
-            // host gets a resize pass before navigation.
+            // host gets a resize pass before navigation. After teardown there is no host to resize.
+            if (elementHost1 == null)
+                return;
             elementHost1.Height--;
             elementHost1.Height++;
 
@@ -347,6 +355,9 @@ namespace RSWhoActiveX
             if (hostname == null || hostname == "")
                 hostname = "localhost";
 
+            // After the window handle was destroyed the host is built again.
+            if (elementHost1 == null)
+                InitializeComponent();
             this.SuspendLayout();
             rsWhoControl = new RSWhoWorkspace(hostname);
             // Reading Handle creates the window handle if it does not exist yet, so the workspace
