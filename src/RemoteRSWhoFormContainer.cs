@@ -150,7 +150,7 @@ namespace RSWhoActiveX
             {
                 rsWhoControl.SelectedNodeChanged -= HandleNodeChange;
                 rsWhoControl.CheckedNodesChanged -= HandleCheckedNodesChanged;
-                rsWhoControl.UinitRSWhoWorkSpace();
+                rsWhoControl.UninitRSWhoWorkSpace();
                 rsWhoControl = null;
             }
 
@@ -348,7 +348,7 @@ namespace RSWhoActiveX
             {
                 rsWhoControl.SelectedNodeChanged -= HandleNodeChange;
                 rsWhoControl.CheckedNodesChanged -= HandleCheckedNodesChanged;
-                rsWhoControl.UinitRSWhoWorkSpace();
+                rsWhoControl.UninitRSWhoWorkSpace();
                 rsWhoControl = null;
             }
 
@@ -382,7 +382,7 @@ namespace RSWhoActiveX
             {
                 rsWhoControl.SelectedNodeChanged -= HandleNodeChange;
                 rsWhoControl.CheckedNodesChanged -= HandleCheckedNodesChanged;
-                rsWhoControl.UinitRSWhoWorkSpace();
+                rsWhoControl.UninitRSWhoWorkSpace();
                 rsWhoControl = null;
             }
         }

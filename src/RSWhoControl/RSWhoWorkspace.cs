@@ -119,7 +119,7 @@ namespace RSWhoControl
             winformHandle = handle;
         }
 
-        public void UinitRSWhoWorkSpace()
+        public void UninitRSWhoWorkSpace()
         {
             tree.Close();
         }
