@@ -445,7 +445,7 @@ namespace RSWhoActiveX
             return result;
         }
 
-        #region Component Designer generated code
+        #region COM registration
 
         /// <summary>
         /// Called by regasm. The Control subkey marks the class as an ActiveX control for
