@@ -146,13 +146,7 @@ namespace RSWhoActiveX
         /// </summary>
         private void DisposeAllContent()
         {
-            if (rsWhoControl != null)
-            {
-                rsWhoControl.SelectedNodeChanged -= HandleNodeChange;
-                rsWhoControl.CheckedNodesChanged -= HandleCheckedNodesChanged;
-                rsWhoControl.UninitRSWhoWorkSpace();
-                rsWhoControl = null;
-            }
+            UninitializeRSWhoControl();
 
             SelectedNodeChangedListeners.Clear();
             CheckedNodesChangedListeners.Clear();
@@ -344,13 +338,7 @@ namespace RSWhoActiveX
         {
             // Calling this again replaces the workspace. The old one is unhooked first, so events
             // are never delivered twice.
-            if (rsWhoControl != null)
-            {
-                rsWhoControl.SelectedNodeChanged -= HandleNodeChange;
-                rsWhoControl.CheckedNodesChanged -= HandleCheckedNodesChanged;
-                rsWhoControl.UninitRSWhoWorkSpace();
-                rsWhoControl = null;
-            }
+            UninitializeRSWhoControl();
 
             if (hostname == null || hostname == "")
                 hostname = "localhost";
